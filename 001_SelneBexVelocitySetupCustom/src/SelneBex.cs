@@ -167,6 +167,10 @@ namespace SelneBex.Velocity.Setup.Custom
                         }
                     }
                 }
+                else
+                {
+                    new AbPathSelectDlg().ShowDialog();
+                }
 
                 string ntpath;
 
