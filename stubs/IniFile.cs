@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace GaltaTra.Utils
 {
@@ -23,7 +22,16 @@ namespace GaltaTra.Utils
         /// </summary>
         public void IniWriteValue(string section, string key, string value)
         {
-            List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+            List<string> lines = new List<string>();
+
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.OpenOrCreate)))
+            {
+                for (string line; (line = reader.ReadLine()) != null;)
+                {
+                    lines.Add(line);
+                }
+            }
+
             int start = lines.FindIndex(l => l.Trim().Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase));
 
             if (start < 0)

@@ -7,7 +7,7 @@ static class Program
 {
     static void Main(string[] args)
     {
-        string assembly = args.FirstOrDefault(a => !a.StartsWith("/"));
+        string assembly = args[0];
         string tlb = args.Where(a => a.StartsWith("/tlb:")).Select(a => ", type library " + a.Substring(5)).FirstOrDefault();
 
         Console.WriteLine(args.Contains("/unregister")
