@@ -143,9 +143,9 @@ namespace SelneBex.Velocity.Setup.Custom
             string destinationPath = "";
             string sourcePath = "";
 
-            // With no folder confirmed by Browse, whatever is typed in the text box is used as is.
-            // An empty box makes the click do nothing except close the form.
-            if (ab_path.Length == 0)
+            // The folder shown in the text box is used as is, whether Browse put it there or it was
+            // typed. An empty box makes the click do nothing except close the form.
+            if (ab_path != textBox1.Text)
             {
                 ab_path = textBox1.Text;
             }

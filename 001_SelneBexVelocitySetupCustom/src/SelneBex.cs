@@ -374,6 +374,8 @@ namespace SelneBex.Velocity.Setup.Custom
 
                     SiAuto.Main.LogMessage(@"Software\TJP {0} in 64-bit branch", key64 != null ? "found" : "not found");
                     SiAuto.Main.LogMessage(@"Software\TJP {0} in 32-bit branch", key32 != null ? "found" : "not found");
+                    key64?.Close();
+                    key32?.Close();
 
                     if (key64 != null || key32 != null)
                     {
@@ -443,6 +445,7 @@ namespace SelneBex.Velocity.Setup.Custom
                     }
 
                     SiAuto.Main.LogMessage(@"Software\NinjaTrader, LLC\NinjaTrader 8 {0} in 32-bit branch of 64-bit Windows", key32 != null ? "found" : "not found");
+                    key32?.Close();
 
                     if (key32 != null)
                     {
@@ -486,7 +489,7 @@ namespace SelneBex.Velocity.Setup.Custom
         /// <summary>
         /// Sets DataManagerPath only on 64-bit Windows and only in the 64-bit registry view; on
         /// 32-bit Windows nothing is written. The key is created if absent, and any error, such as
-        /// no write access to the machine hive, is swallowed.
+        /// no write access to the machine hive, is logged and Install goes on.
         /// </summary>
         private void FixRegistry(string path)
         {
@@ -510,12 +513,15 @@ namespace SelneBex.Velocity.Setup.Custom
                         if (esignal != null)
                         {
                             esignal.SetValue("DataManagerPath", path + "\\", RegistryValueKind.String);
+                            esignal.Close();
                         }
+                        software.Close();
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SiAuto.Main.LogException(ex);
             }
         }
 

@@ -97,6 +97,7 @@ namespace SelneBex.Velocity.External.Setup.Custom
                     regasm86.Start();
                     // Waits so registration finishes before setup continues.
                     regasm86.WaitForExit();
+                    if (regasm86.ExitCode != 0) throw new Exception(string.Format("RegAsm86 exited with code {0}", regasm86.ExitCode));
                 }
             }
             else
@@ -121,6 +122,7 @@ namespace SelneBex.Velocity.External.Setup.Custom
                 {
                     regasm64.Start();
                     regasm64.WaitForExit();
+                    if (regasm64.ExitCode != 0) throw new Exception(string.Format("RegAsm64 exited with code {0}", regasm64.ExitCode));
                 }
             }
         }
