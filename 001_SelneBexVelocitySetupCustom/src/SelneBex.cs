@@ -547,7 +547,7 @@ namespace SelneBex.Velocity.Setup.Custom
                                 {
                                     RegistryKey k = socketKey;
                                     bool found = false;
-                                    while (!found && k != null)
+                                    while (!found && k != null && k.SubKeyCount > 0)
                                     {
                                         string[] sk = k.GetSubKeyNames();
                                         for (int i = 0; i < k.SubKeyCount && i < 1; i++)
@@ -560,7 +560,7 @@ namespace SelneBex.Velocity.Setup.Custom
                                             {
                                                 dir += sk[i];
                                                 dir += @"\";
-                                                k = k.OpenSubKey(sk[ii], false);
+                                                k = k.OpenSubKey(sk[i], false);
                                             }
                                         }
                                     }
