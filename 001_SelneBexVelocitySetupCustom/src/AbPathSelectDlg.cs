@@ -145,10 +145,7 @@ namespace SelneBex.Velocity.Setup.Custom
 
             // The folder shown in the text box is used as is, whether Browse put it there or it was
             // typed. An empty box makes the click do nothing except close the form.
-            if (ab_path != textBox1.Text)
-            {
-                ab_path = textBox1.Text;
-            }
+            ab_path = textBox1.Text;
 
             if (ab_path.Length > 0)
             {
