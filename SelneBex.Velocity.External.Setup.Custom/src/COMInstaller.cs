@@ -57,24 +57,24 @@ namespace SelneBex.Velocity.External.Setup.Custom
             // C:\Windows\Microsoft.NET, under which both the 32-bit and 64-bit regasm paths are
             // built for the same version.
             var basedir = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "..\\.."));
-            string[] framworkPaths = new string[] { basedir + @"\Framework\" + RuntimeEnvironment.GetSystemVersion() + @"\regasm.exe", basedir + @"\Framework64\" + RuntimeEnvironment.GetSystemVersion() + @"\regasm.exe" };
-            SiAuto.Main.LogMessage(framworkPaths[0]);
-            SiAuto.Main.LogMessage(framworkPaths[1]);
+            string[] frameworkPaths = new string[] { basedir + @"\Framework\" + RuntimeEnvironment.GetSystemVersion() + @"\regasm.exe", basedir + @"\Framework64\" + RuntimeEnvironment.GetSystemVersion() + @"\regasm.exe" };
+            SiAuto.Main.LogMessage(frameworkPaths[0]);
+            SiAuto.Main.LogMessage(frameworkPaths[1]);
 
-            var execPath = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
+            var codeBase = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             // CodeBase is a URI, so escapes such as %20 must be decoded to get a file path.
-            string execParth = Uri.UnescapeDataString(execPath.Path);
-            var x86dll = Path.Combine(Path.GetDirectoryName(execParth), dll);
-            var tlb = Path.Combine(Path.GetDirectoryName(execParth), Path.GetFileNameWithoutExtension(x86dll) + ".tlb");
-            ProcessorArchitecture x86asm;
+            string execPath = Uri.UnescapeDataString(codeBase.Path);
+            var dllPath = Path.Combine(Path.GetDirectoryName(execPath), dll);
+            var tlb = Path.Combine(Path.GetDirectoryName(execPath), Path.GetFileNameWithoutExtension(dllPath) + ".tlb");
+            ProcessorArchitecture architecture;
             // If the 64-named assembly can't be read, the name without "64" is tried. Upper-casing
             // first lets Replace match any casing: External64.dll becomes EXTERNAL.DLL, and the
             // tlb name follows. A second failure propagates to the caller's catch.
-            try { x86asm = AssemblyName.GetAssemblyName(x86dll).ProcessorArchitecture; }
-            catch (Exception) { x86dll = x86dll.ToUpper(); x86dll = x86dll.Replace("64.DLL", ".DLL"); tlb = tlb.ToUpper(); tlb = tlb.Replace("64.TLB", ".TLB"); x86asm = AssemblyName.GetAssemblyName(x86dll).ProcessorArchitecture; }
+            try { architecture = AssemblyName.GetAssemblyName(dllPath).ProcessorArchitecture; }
+            catch (Exception) { dllPath = dllPath.ToUpper(); dllPath = dllPath.Replace("64.DLL", ".DLL"); tlb = tlb.ToUpper(); tlb = tlb.Replace("64.TLB", ".TLB"); architecture = AssemblyName.GetAssemblyName(dllPath).ProcessorArchitecture; }
             // Only an X86 assembly uses the 32-bit regasm; any other architecture goes to
             // Framework64.
-            if (x86asm == ProcessorArchitecture.X86)
+            if (architecture == ProcessorArchitecture.X86)
             {
                 var regasm86 = new Process()
                 {
@@ -84,10 +84,10 @@ namespace SelneBex.Velocity.External.Setup.Custom
                             CreateNoWindow = false,
                             ErrorDialog = true,
                             UseShellExecute = false,
-                            FileName = framworkPaths[0],
+                            FileName = frameworkPaths[0],
                             Arguments = string.Format(
                                 "\"{0}\" {1}",
-                                x86dll,
+                                dllPath,
                                 parameters.Contains("tlb:") ? string.Format("{0}\"{1}\"", parameters, tlb) : parameters)
                         }
                 };
@@ -110,10 +110,10 @@ namespace SelneBex.Velocity.External.Setup.Custom
                             CreateNoWindow = false,
                             ErrorDialog = true,
                             UseShellExecute = false,
-                            FileName = framworkPaths[1],
+                            FileName = frameworkPaths[1],
                             Arguments = string.Format(
                                 "\"{0}\" {1}",
-                                x86dll,
+                                dllPath,
                                 parameters.Contains("tlb:") ? string.Format("{0}\"{1}\"", parameters, tlb) : parameters)
                         }
                 };
