@@ -79,7 +79,6 @@ namespace SelneBex.Velocity.Setup.Custom
                 string ab64path = string.Empty;
                 string ab32format;
                 string ab64format;
-                string formatsPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 // found can be true while both paths are empty, when the registry key exists but
                 // has no DataDir. The length checks below then skip that build.
@@ -114,17 +113,17 @@ namespace SelneBex.Velocity.Setup.Custom
 
                             // Each copy reports its own failure, so one missing file does not stop
                             // the others.
-                            if (!CopyPlugIn(formatsPath + @"\AmiBroker Plugins\x86", ab32path, "SelneBex.Velocity.Ab.Plugin.dll"))
+                            if (!CopyPlugIn(path + @"\AmiBroker Plugins\x86", ab32path, "SelneBex.Velocity.Ab.Plugin.dll"))
                             {
                                 MessageBox.Show("AmiBroker plug-in installation not done, automatically! Please copy the plug-in manually into AmiBroker or contact SelneBex Support!");
                             }
 
-                            if (!CopyPlugIn(formatsPath + @"\AB_LDB_format files", ab32format, "selnebexeod.format"))
+                            if (!CopyPlugIn(path + @"\AB_LDB_format files", ab32format, "selnebexeod.format"))
                             {
                                 MessageBox.Show("AmiBroker EOD format installation not done, automatically! Please copy the plug-in manually into AmiBroker or contact SelneBex Support!");
                             }
 
-                            if (!CopyPlugIn(formatsPath + @"\AB_LDB_format files", ab32format, "selnebexintraday.format"))
+                            if (!CopyPlugIn(path + @"\AB_LDB_format files", ab32format, "selnebexintraday.format"))
                             {
                                 MessageBox.Show("AmiBroker Intraday format installation not done, automatically! Please copy the plug-in manually into AmiBroker or contact SelneBex Support!");
                             }
@@ -150,17 +149,17 @@ namespace SelneBex.Velocity.Setup.Custom
                             DeletePlugIn(ab64format, "selnebexeod.format");
                             DeletePlugIn(ab64format, "selnebexintraday.format");
 
-                            if (!CopyPlugIn(formatsPath + @"\AmiBroker Plugins\x64", ab64path, "SelneBex.Velocity.Ab.Plugin.dll"))
+                            if (!CopyPlugIn(path + @"\AmiBroker Plugins\x64", ab64path, "SelneBex.Velocity.Ab.Plugin.dll"))
                             {
                                 MessageBox.Show("AmiBroker64 plug-in installation not done, automatically! Please copy the plug-in manually into AmiBroker64 or contact SelneBex Support!");
                             }
 
-                            if (!CopyPlugIn(formatsPath + @"\AB_LDB_format files", ab64format, "selnebexeod.format"))
+                            if (!CopyPlugIn(path + @"\AB_LDB_format files", ab64format, "selnebexeod.format"))
                             {
                                 MessageBox.Show("AmiBroker EOD format installation not done, automatically! Please copy the plug-in manually into AmiBroker or contact SelneBex Support!");
                             }
 
-                            if (!CopyPlugIn(formatsPath + @"\AB_LDB_format files", ab64format, "selnebexintraday.format"))
+                            if (!CopyPlugIn(path + @"\AB_LDB_format files", ab64format, "selnebexintraday.format"))
                             {
                                 MessageBox.Show("AmiBroker Intraday format installation not done, automatically! Please copy the plug-in manually into AmiBroker or contact SelneBex Support!");
                             }
@@ -212,7 +211,7 @@ namespace SelneBex.Velocity.Setup.Custom
                     DeletePlugIn(ntdocpath, "SelneBex.Velocity.NinjaTrader.dll");
                     DeletePlugIn(ntdocpath, "SelneBex.Velocity.NinjaTrader.Unmanaged.dll");
 
-                    if (!CopyPlugIn(formatsPath + @"\NinjaTrader 8 Plugin", ntdocpath, "SelneBex.Velocity.NinjaTrader.dll"))
+                    if (!CopyPlugIn(path + @"\NinjaTrader 8 Plugin", ntdocpath, "SelneBex.Velocity.NinjaTrader.dll"))
                     {
                         MessageBox.Show("NinjaTrader 8 plug-in installation not done, automatically! Please import the plug-ins manually into NinjaTrader 8 or contact SelneBex Support!");
                     }
