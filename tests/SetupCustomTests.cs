@@ -131,7 +131,7 @@ namespace SelneBex.Velocity.Tests
                         else if (!opened)
                         {
                             opened = true;
-                            form.Controls["textBox1"].Text = work + "/AmiBroker";
+                            form.Controls["textBox_Path"].Text = work + "/AmiBroker";
                             // Posted, so that this tick returns and the next can close the message box.
                             form.BeginInvoke((Action)((Button)form.Controls["button_Copy"]).PerformClick);
                         }
