@@ -115,7 +115,6 @@ namespace SelneBex.Velocity.Setup.Custom
 
                     if (ab_exe != null && ab_exe.ToList().Count > 0)
                     {
-                        ab_path = folderBrowserDialog1.SelectedPath;
                         b_Exit = true;
                     }
 
